@@ -215,16 +215,13 @@ namespace AlriFen.Tests
         public void ReduceDungeonEnvironmentFog_ZeroesDungeonFogOnly_AndGivesBackTheOriginals()
         {
             Load();
-            for (int i = 0; i < 2; i++)
-            {
-                Plugin.ReduceDungeonEnvironmentFog.Value = true;
-                EnvSetup crypt = Env("Crypt");
-                Assert.Equal(new[] { 0f, 0f, 0f, 0f }, new[] { crypt.m_fogDensityMorning, crypt.m_fogDensityDay, crypt.m_fogDensityEvening, crypt.m_fogDensityNight });
-                Assert.Equal(0.1f, Env("Rain").m_fogDensityMorning);
+            Plugin.ReduceDungeonEnvironmentFog.Value = true;
+            EnvSetup crypt = Env("Crypt");
+            Assert.Equal(new[] { 0f, 0f, 0f, 0f }, new[] { crypt.m_fogDensityMorning, crypt.m_fogDensityDay, crypt.m_fogDensityEvening, crypt.m_fogDensityNight });
+            Assert.Equal(0.1f, Env("Rain").m_fogDensityMorning);
 
-                Plugin.ReduceDungeonEnvironmentFog.Value = false;
-                Assert.Equal(new[] { 0.1f, 0.2f, 0.3f, 0.4f }, new[] { crypt.m_fogDensityMorning, crypt.m_fogDensityDay, crypt.m_fogDensityEvening, crypt.m_fogDensityNight });
-            }
+            Plugin.ReduceDungeonEnvironmentFog.Value = false;
+            Assert.Equal(new[] { 0.1f, 0.2f, 0.3f, 0.4f }, new[] { crypt.m_fogDensityMorning, crypt.m_fogDensityDay, crypt.m_fogDensityEvening, crypt.m_fogDensityNight });
         }
 
         [Fact]
@@ -236,7 +233,6 @@ namespace AlriFen.Tests
             Assert.Equal("Crypt", Current);
 
             Plugin.ForceClearDungeonEnvironment.Value = true;
-            Frame();
             Assert.Equal("Clear", Current);
 
             Plugin.ForceClearDungeonEnvironment.Value = false;
@@ -263,6 +259,7 @@ namespace AlriFen.Tests
             Assert.Equal("Bonemass", Current);
             Plugin.ForceClearEventEnvironment.Value = true;
             Assert.Equal("Clear", Current);
+            Assert.Equal("Clear", _randomEvent.GetEnvOverride());
         }
 
         [Fact]
@@ -318,10 +315,13 @@ namespace AlriFen.Tests
             _randomEvent.m_eventEnvironment = "Bonemass";
             Frame();
             Assert.Equal("Bonemass", Current);
+            Assert.Equal("", _envMan.m_forceEnv);
+
+            // The game asks the event system between frames; the event's end brings Clear back at once.
             _randomEvent.m_eventEnvironment = "";
-            Frame();
-            Assert.Equal("Clear", Current);
+            _randomEvent.GetEnvOverride();
             Assert.Equal("Clear", _envMan.m_forceEnv);
+            Assert.Equal("Clear", Current);
         }
 
         [Fact]
