@@ -255,7 +255,7 @@ namespace AlriFen
     [HarmonyPatch]
     internal static class PlayerEnvironmentTransitionPatch
     {
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(Player), "Update", System.Type.EmptyTypes);
         }
@@ -542,7 +542,7 @@ namespace AlriFen
     [HarmonyPatch]
     internal static class RandEventEnvironmentOverridePatch
     {
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             System.Type type = AccessTools.TypeByName("RandEventSystem");
             if (type == null)
@@ -567,7 +567,7 @@ namespace AlriFen
     [HarmonyPatch]
     internal static class PersistentEventEnvironmentOverridePatch
     {
-        private static System.Reflection.MethodBase TargetMethod()
+        private static MethodBase TargetMethod()
         {
             System.Type type = AccessTools.TypeByName("PersistentEventSystem");
             if (type == null)
@@ -727,7 +727,7 @@ namespace AlriFen
             if (mist == null) return;
             try
             {
-                UnityEngine.GameObject mistObject = mist.gameObject;
+                GameObject mistObject = mist.gameObject;
                 if (Plugin.RemoveMistlandsMist.Value)
                 {
                     // Captures the mist object's own active state once per enable, and again if
