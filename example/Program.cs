@@ -94,7 +94,6 @@ internal static class Program
         new PersistentEventSystem();
 
         _player = NewObject("Player").AddComponent<Player>();
-        _player.m_currentBiome = Outside.Biome;
         Player.m_localPlayer = _player;
 
         GameObject mistObject = NewObject("ParticleMist");

@@ -116,16 +116,10 @@ public class Player : Character
     public static Player m_localPlayer;
 
     public bool m_inInterior;
-    public string m_currentBiome;
 
     public bool InInterior()
     {
         return m_inInterior;
-    }
-
-    public string GetCurrentBiome()
-    {
-        return m_currentBiome;
     }
 
     /// <summary>The player's frame update; the game's movement and input are not stood in for.</summary>
